@@ -754,6 +754,7 @@ namespace zalvoRio
                 }
                 DeviceHelper.writeHidden(DeviceHelper.currentLetter, hiddenData, true);
                 hiddenData = new byte[SECTOR_SIZE * 8];
+                return true;
             }
             return false;
         }
@@ -1068,6 +1069,7 @@ namespace zalvoRio
                 int checkLen = SECTOR_SIZE * 8 - TRUST_CIRCLE_4K_PIN_ADDR;
                 byte[] buffer = new byte[checkLen];
                 Array.Clear(buffer, 0, checkLen);
+                isEmpty = true;
 
                 for (int index = 0; index < PASSWORD_PROTECT_USER_COUNT; ++index)
                 {
@@ -1339,7 +1341,7 @@ namespace zalvoRio
 
             bool isEvenBackupIndex = ((hiddenData[TRUST_CIRCLE_4K_BACKUP_IDX_ADDR] % 2) == 0x00);
             long hiddenOffsetByte = DeviceHelper.getCapacity(DeviceHelper.currentLetter) - SM3_PRESERVE + (isEvenBackupIndex ? 0 : 8);
-            if (DeviceHelper.writeSectorData(DeviceHelper.currentLetter, ref buffer, hiddenOffsetByte) != false)
+            if (DeviceHelper.writeSectorData(DeviceHelper.currentLetter, ref buffer, hiddenOffsetByte) == false)
             {
                 return false;
             }
