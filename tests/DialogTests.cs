@@ -49,8 +49,9 @@ namespace zalvoRio.Tests
             }));
             WaitFor(() => main != null);
             mainWindow = main;
-            WaitFor(() => Application.OpenForms.OfType<FormInputUsername>().Any(form => form.IsHandleCreated && !form.IsDisposed));
-            Dialog = Application.OpenForms.OfType<FormInputUsername>().First(form => !form.IsDisposed);
+            FormInputUsername dialog = null;
+            WaitFor(() => (dialog = Application.OpenForms.OfType<FormInputUsername>().FirstOrDefault(form => form.IsHandleCreated)) != null);
+            Dialog = dialog;
             WaitForIdle();
         }
 
