@@ -18,7 +18,6 @@ namespace zalvoRio
             ClientSize = new Size(800, 600);
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
-            Text = "ixFlash";
             Shown += async (sender, e) => await auth0LoginProcess(mode, false, false);
         }
 
