@@ -421,7 +421,7 @@ namespace zalvoRio
             Array.Copy(suffixAppleid, 0, appleID, perfixAppleid.Length, suffixAppleid.Length);
             Array.Copy(midAppleid, 0, appleID, perfixAppleid.Length + suffixAppleid.Length, midAppleid.Length);
 
-            for (int i = 0; i < name.Length; ++i)
+            for (int i = 0; i < username_len; ++i)
             {
                 name[i] -= 3;
             }
@@ -1060,7 +1060,7 @@ namespace zalvoRio
                 // CID check
                 byte[] tmp = new byte[16];
                 Array.Clear(tmp, 0, 16);
-                if (hiddenData.SequenceEqual(tmp))
+                if (!CompareBuffers(tmp, 0, hiddenData, TRUST_CIRCLE_4K_CID_UUID_ADDR, TRUST_CIRCLE_4K_CID_UUID_LEN))
                 {
                     DeviceHelper.writeTextLog("Bundled with CID/UUID");
                     return isEmpty;

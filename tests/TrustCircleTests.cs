@@ -248,13 +248,16 @@ namespace zalvoRio.Tests
         }
 
         [Fact]
-        public void TrustCircleIsEmptyOnlyWithNoSeatsAndNoData()
+        public void TrustCircleIsEmptyOnlyWithNoSeatsNoCidAndNoData()
         {
             byte[] area = NewArea(0);
             Assert.True(AppleLogin.IsTrustCircleEmpty());
             area[64] = 0x12;
             Assert.False(AppleLogin.IsTrustCircleEmpty());
             area[64] = 0;
+            area[48] = 0x5A;
+            Assert.False(AppleLogin.IsTrustCircleEmpty());
+            area[48] = 0;
             area[30] = 1;
             Assert.False(AppleLogin.IsTrustCircleEmpty());
         }
