@@ -405,9 +405,9 @@ namespace zalvoRio
                     typePictureBox.Image = zalvoRio.Properties.Resources.iXCharger_logo;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                DeviceHelper.writeTextLog(ex.ToString());
             }
         }
 
@@ -512,6 +512,7 @@ namespace zalvoRio
             driveOPGrouper.MouseDown += Form_MouseDown;
 
             DeviceHelper.UsbDeviceNotifier.OnDeviceNotify += OnDeviceNotifyEvent_FormInput;
+            FormClosed += (s, args) => DeviceHelper.UsbDeviceNotifier.OnDeviceNotify -= OnDeviceNotifyEvent_FormInput;
 
             setUIState((int)UISTATE.Gone);
 
@@ -593,7 +594,7 @@ namespace zalvoRio
                             DeviceHelper.writeTextLog("Add phyID from VID" + phyID);
                         }
                     }
-                    else
+                    else if (Data.Contains("Letter:"))
                     {
                         var driveLetter = Data.Split(new string[] { "Letter:" }, StringSplitOptions.None)[1].Split(']')[0];
                         DeviceHelper.currentLetter = driveLetter;

@@ -216,6 +216,12 @@ namespace zalvoRio.Tests
                     File.Delete(drive);
                     RunningProgram.WaitFor(() => AppleLogin.hiddenData == null && program.TogglesOffAndDisabled());
                 }
+
+                // A closed dialog no longer follows the drives.
+                DeviceHelper.haveNewDrive = false;
+                File.WriteAllText(drive, @"USB\VID_0781&PID_2372\0001");
+                Thread.Sleep(1000);
+                Assert.False(DeviceHelper.haveNewDrive);
             }
             finally
             {
