@@ -176,6 +176,11 @@ namespace zalvoRio
         /// </summary>
         public static SafeFileHandle volume;
 
+        /// <summary>
+        /// Handle that holds the lock taken by LockVolume; UnLockVolume unlocks and closes it.
+        /// </summary>
+        private static SafeFileHandle lockedVolume;
+
 
         /// <summary>
         /// Close handle and release used resources.
@@ -215,7 +220,7 @@ namespace zalvoRio
         /// </summary>
         public static void close_drive(this DriveInfo drive)
         {
-            CloseHandle(volume);
+            volume.Dispose();
         }
 
         /// <summary>
@@ -2337,8 +2342,8 @@ namespace zalvoRio
         }
 
         /// <summary>
-        /// Sends FSCTL_LOCK_VOLUME. The result is not examined, so a lock refused because of other
-        /// open handles goes unreported.
+        /// Sends FSCTL_LOCK_VOLUME. The lock lasts as long as its handle, so the handle is kept in
+        /// lockedVolume; a lock refused because of other open handles throws a Win32Exception.
         /// </summary>
         public static void LockVolume(this DriveInfo drive)
         {
@@ -2350,6 +2355,12 @@ namespace zalvoRio
             {
                 bool ioBool = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(fileHandle.DangerousGetHandle(), DriveInfoEjectLoadExtensions.IOControl.FSCTL_LOCK_VOLUME,
                     IntPtr.Zero, (uint)0, IntPtr.Zero, (uint)0, out lpBytesReturned, IntPtr.Zero);
+                if (!ioBool)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+                lockedVolume = fileHandle;
+                fileHandle = null;
             }
             finally
             {
@@ -2361,18 +2372,24 @@ namespace zalvoRio
         }
 
         /// <summary>
-        /// Sends FSCTL_UNLOCK_VOLUME. As with LockVolume, the result is not examined.
+        /// Sends FSCTL_UNLOCK_VOLUME on the handle that LockVolume kept (a new one if none is kept)
+        /// and closes it; a refused unlock throws a Win32Exception.
         /// </summary>
         public static void UnLockVolume(this DriveInfo drive)
         {
             uint lpBytesReturned;
 
-            SafeFileHandle fileHandle = Open(drive, true);
+            SafeFileHandle fileHandle = lockedVolume ?? Open(drive, true);
+            lockedVolume = null;
 
             try
             {
                 bool ioBool = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(fileHandle.DangerousGetHandle(), DriveInfoEjectLoadExtensions.IOControl.FSCTL_UNLOCK_VOLUME,
                     IntPtr.Zero, (uint)0, IntPtr.Zero, (uint)0, out lpBytesReturned, IntPtr.Zero);
+                if (!ioBool)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
             }
             finally
             {
@@ -2594,6 +2611,7 @@ namespace zalvoRio
                 /// </summary>
                 int size1 = outdata.Length;
                 byte[] Buffer = new byte[size1];
+                GCHandle gchOp1 = GCHandle.Alloc(Buffer, GCHandleType.Pinned);
 
                 /// <summary>
                 /// Initializing SCSI Pass Through structure
@@ -2615,7 +2633,7 @@ namespace zalvoRio
                 sptd.SenseInfoOffset = (uint)size;
                 sptd.SenseInfoLength = (int)DriveInfoEjectLoadExtensions.IOControl.SenseInfoLength;
                 sptd.TimeOutValue = 30;
-                sptd.DataBuffer = Marshal.UnsafeAddrOfPinnedArrayElement(Buffer, 0);
+                sptd.DataBuffer = gchOp1.AddrOfPinnedObject();
 
                 // The caller's cdb is copied into the 16-byte Cdb. A cdb longer than 16 bytes
                 // makes Array.Copy throw, and a shorter one leaves the remaining bytes zero.
@@ -2670,6 +2688,7 @@ namespace zalvoRio
                 /// Releasing used variables
                 /// </summary>
                 Marshal.FreeHGlobal(p);
+                gchOp1.Free();
             }
         }
 
