@@ -377,7 +377,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -446,7 +446,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -506,7 +506,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -571,7 +571,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -637,7 +637,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -692,7 +692,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -741,7 +741,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -787,7 +787,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -841,7 +841,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -886,7 +886,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -935,7 +935,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -980,7 +980,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1035,7 +1035,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1080,7 +1080,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1134,7 +1134,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1179,7 +1179,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1233,7 +1233,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1280,7 +1280,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1334,7 +1334,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1379,7 +1379,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1434,7 +1434,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1481,7 +1481,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1534,7 +1534,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1577,7 +1577,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1629,7 +1629,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1676,7 +1676,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1731,7 +1731,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1782,7 +1782,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1836,7 +1836,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1888,7 +1888,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -1938,7 +1938,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -1982,7 +1982,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2038,7 +2038,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2097,7 +2097,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2149,7 +2149,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing SCSI Pass Through structure
@@ -2185,7 +2185,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2226,7 +2226,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2272,7 +2272,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2328,7 +2328,7 @@ namespace zalvoRio
             try
             {
                 bool ioBool = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(fileHandle.DangerousGetHandle(), DriveInfoEjectLoadExtensions.IOControl.FSCTL_DISMOUNT_VOLUME,
-                    IntPtr.Zero, (uint)0, IntPtr.Zero, (uint)0, out lpBytesReturned, IntPtr.Zero);
+                    IntPtr.Zero, 0, IntPtr.Zero, 0, out lpBytesReturned, IntPtr.Zero);
             }
             finally
             {
@@ -2336,7 +2336,7 @@ namespace zalvoRio
                 // disposed in finally whether or not the control call succeeds.
                 if (fileHandle != null)
                 {
-                    ((IDisposable)fileHandle).Dispose();
+                    fileHandle.Dispose();
                 }
             }
         }
@@ -2354,7 +2354,7 @@ namespace zalvoRio
             try
             {
                 bool ioBool = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(fileHandle.DangerousGetHandle(), DriveInfoEjectLoadExtensions.IOControl.FSCTL_LOCK_VOLUME,
-                    IntPtr.Zero, (uint)0, IntPtr.Zero, (uint)0, out lpBytesReturned, IntPtr.Zero);
+                    IntPtr.Zero, 0, IntPtr.Zero, 0, out lpBytesReturned, IntPtr.Zero);
                 if (!ioBool)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -2366,7 +2366,7 @@ namespace zalvoRio
             {
                 if (fileHandle != null)
                 {
-                    ((IDisposable)fileHandle).Dispose();
+                    fileHandle.Dispose();
                 }
             }
         }
@@ -2385,7 +2385,7 @@ namespace zalvoRio
             try
             {
                 bool ioBool = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(fileHandle.DangerousGetHandle(), DriveInfoEjectLoadExtensions.IOControl.FSCTL_UNLOCK_VOLUME,
-                    IntPtr.Zero, (uint)0, IntPtr.Zero, (uint)0, out lpBytesReturned, IntPtr.Zero);
+                    IntPtr.Zero, 0, IntPtr.Zero, 0, out lpBytesReturned, IntPtr.Zero);
                 if (!ioBool)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -2395,7 +2395,7 @@ namespace zalvoRio
             {
                 if (fileHandle != null)
                 {
-                    ((IDisposable)fileHandle).Dispose();
+                    fileHandle.Dispose();
                 }
             }
         }
@@ -2409,7 +2409,7 @@ namespace zalvoRio
                 /// <summary>
                 /// Open drive
                 /// </summary>
-                using (SafeFileHandle fragment = Open(drive, true))
+                using (SafeFileHandle fileHandle = Open(drive, true))
                 {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2456,7 +2456,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2509,7 +2509,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2555,7 +2555,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2604,7 +2604,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2649,7 +2649,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
@@ -2702,7 +2702,7 @@ namespace zalvoRio
             /// <summary>
             /// Open drive
             /// </summary>
-            using (SafeFileHandle fragment = Open(drive, true))
+            using (SafeFileHandle fileHandle = Open(drive, true))
             {
                 /// <summary>
                 /// Initializing Inquiry buffer
@@ -2744,7 +2744,7 @@ namespace zalvoRio
                 /// Send out SCSI command
                 /// </summary>
                 bool status1 = DriveInfoEjectLoadExtensions.IOControl.DeviceIoControl(
-                   fragment.DangerousGetHandle(),
+                   fileHandle.DangerousGetHandle(),
                    DriveInfoEjectLoadExtensions.IOControl.IOCTL_SCSI_PASS_THROUGH_DIRECT,
                    p, (uint)inputSize, p, (uint)inputSize,
                    out length, IntPtr.Zero);
