@@ -442,12 +442,12 @@ namespace zalvoRio
             InitializeComponent();
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(128, 128);
-            this.Activated += Form1_Activated;
+            this.Activated += FormInputUsername_Activated;
             ownerForm = owner;
             formMode = mode;
         }
 
-        private void Form1_Activated(object sender, EventArgs e)
+        private void FormInputUsername_Activated(object sender, EventArgs e)
         {
             pinCodeTextBox.Focus();
         }
@@ -589,7 +589,7 @@ namespace zalvoRio
                         string mpid = GetPID(Data);
 
                         int phyID = getDriveByPIDVID(mvid, mpid);
-                        if (phyID != 0 && phyID != (-1))
+                        if (phyID != 0 && phyID != -1)
                         {
                             DeviceHelper.writeTextLog("Add phyID from VID" + phyID);
                         }
@@ -686,11 +686,8 @@ namespace zalvoRio
                                 partitionSearcher.Options.Timeout = ManagementOptions.InfiniteTimeout;
                                 foreach (ManagementObject drive in partitionSearcher.Get())
                                 {
-                                    DeviceHelper.writeTextLog($"logical disk" +
-                                                              $"{drive.Properties["DeviceID"].Value.ToString()}" +
-                                                              $"phy{phyName}{Environment.NewLine}" +
-                                                              $"");
-                                    letterToPhy.Add($"{drive.Properties["DeviceID"].Value.ToString()}", $"{phyName}");
+                                    DeviceHelper.writeTextLog($"logical disk{drive.Properties["DeviceID"].Value.ToString()}phy{phyName}{Environment.NewLine}");
+                                    letterToPhy.Add(drive.Properties["DeviceID"].Value.ToString(), phyName);
                                 }
                             }
                         }
@@ -744,7 +741,7 @@ namespace zalvoRio
             {
                 foreach (ManagementObject item in usbWalker.Get())
                 {
-                    string pnp = ((ManagementObject)item)["PNPDeviceID"].ToString();
+                    string pnp = item["PNPDeviceID"].ToString();
                     Console.WriteLine("PNP" + pnp);
 
                     string parent;
@@ -764,7 +761,7 @@ namespace zalvoRio
                         {
                             i += 4;
                             wPID = parent.Substring(i, 4);
-                            if ((resultParent))
+                            if (resultParent)
                             {
                                 break;
                             }
