@@ -231,7 +231,7 @@ namespace zalvoRio
             if (!isCancel)
             {
                 // param check
-                if (code == null || code.Length != 6)
+                if (code == null || code.Length != TRUST_CIRCLE_4K_INVITE_CODE_LEN)
                 {
                     return false;
                 }
@@ -257,7 +257,7 @@ namespace zalvoRio
                     }
                 }
 
-                byte[] codeBuf = new byte[6];
+                byte[] codeBuf = new byte[TRUST_CIRCLE_4K_INVITE_CODE_LEN];
 
                 int inviteStart = TRUST_CIRCLE_4K_INVITE_CODE_ADDR;
                 DeviceHelper.writeTextLog("offset is " + inviteStart);
@@ -265,15 +265,15 @@ namespace zalvoRio
                 if (!isCancel)
                 {
                     Random random = new Random();
-                    for (int i = 0; i < 6; ++i)
+                    for (int i = 0; i < TRUST_CIRCLE_4K_INVITE_CODE_LEN; ++i)
                     {
                         codeBuf[i] = (byte)('0' + random.Next(10));
                     }
 
-                    Array.Copy(code, 0, codeBuf, 0, 6);
+                    Array.Copy(code, 0, codeBuf, 0, TRUST_CIRCLE_4K_INVITE_CODE_LEN);
                 }
 
-                Array.Copy(codeBuf, 0, hiddenData, inviteStart, 6);
+                Array.Copy(codeBuf, 0, hiddenData, inviteStart, TRUST_CIRCLE_4K_INVITE_CODE_LEN);
                 DeviceHelper.writeHidden(DeviceHelper.currentLetter, hiddenData, true);
                 hiddenData = new byte[SECTOR_SIZE * 8];
                 return true;
@@ -321,12 +321,12 @@ namespace zalvoRio
                 }
 
                 int inviteStart = TRUST_CIRCLE_4K_INVITE_CODE_ADDR;
-                Array.Copy(hiddenData, inviteStart, inviteBuf, 0, 6);
+                Array.Copy(hiddenData, inviteStart, inviteBuf, 0, TRUST_CIRCLE_4K_INVITE_CODE_LEN);
                 return true;
             }
 
             byte[] buf = currentTrustData;
-            int offset = (SECTOR_SIZE - 16 + 1);
+            int offset = (SECTOR_SIZE - TRUST_CIRCLE_INVITE_LEN + TRUST_CIRCLE_INVITE_OFFSET);
             Buffer.BlockCopy(buf, offset, inviteBuf, 0, TRUST_CIRCLE_4K_INVITE_CODE_LEN);
             return true;
         }
@@ -379,7 +379,7 @@ namespace zalvoRio
                 return false;
             }
             int username_len = PASSWORD_PROTECT_KEY_NAME_LEN;
-            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : 3);
+            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : TRUST_CIRCLE_INVALID_FLAG_LEN);
 
             int offset = 0;
 
@@ -430,7 +430,7 @@ namespace zalvoRio
 
         public static int FindAuthorizedWithAppleLoginID(bool isTrustCircleObsolete)
         {
-            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : 3);
+            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : TRUST_CIRCLE_INVALID_FLAG_LEN);
             byte[] userName = new byte[PASSWORD_PROTECT_KEY_NAME_LEN + 1];
             byte[] userID = new byte[32];
             int count = PASSWORD_PROTECT_USER_COUNT;
@@ -490,19 +490,19 @@ namespace zalvoRio
                 return false;
             }
 
-            byte[] tmp = new byte[16];
+            byte[] tmp = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
             Array.Clear(tmp, 0, tmp.Length);
 
-            byte[] cidBuffer = new byte[16];
+            byte[] cidBuffer = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
             Array.Clear(cidBuffer, 0, cidBuffer.Length);
-            byte[] tmpBuffer = new byte[16];
+            byte[] tmpBuffer = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
             Array.Clear(tmpBuffer, 0, tmpBuffer.Length);
             for (int i = 0; i < tmpBuffer.Length; ++i)
             {
                 tmpBuffer[i] = 0xFF;
             }
 
-            Array.Copy(hiddenData, TRUST_CIRCLE_4K_CID_UUID_ADDR, cidBuffer, 0, 16);
+            Array.Copy(hiddenData, TRUST_CIRCLE_4K_CID_UUID_ADDR, cidBuffer, 0, TRUST_CIRCLE_4K_CID_UUID_LEN);
             if (CompareBuffers(tmp, 0, cidBuffer, 0, tmp.Length) || // all 0x00
                 CompareBuffers(cidBuffer, 0, tmpBuffer, 0, tmp.Length)) // all 0xFF
             {
@@ -541,7 +541,7 @@ namespace zalvoRio
 
             if (androidLockFlag == 0x15)
             {
-                byte[] buffer = new byte[16];
+                byte[] buffer = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
                 Array.Clear(buffer, 0, buffer.Length);
 
                 DeviceHelper.getCidData(DeviceHelper.currentLetter + ":", ref buffer);
@@ -554,7 +554,7 @@ namespace zalvoRio
             }
             else if (androidLockFlag == 0x00)
             {
-                byte[] buffer = new byte[16];
+                byte[] buffer = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
                 Array.Clear(buffer, 0, buffer.Length);
                 for (int i = 0; i < buffer.Length; ++i)
                 {
@@ -740,8 +740,7 @@ namespace zalvoRio
                 }
                 Array.Clear(hiddenData, offset, PASSWORD_PROTECT_KEY_LEN);
 
-                int maxNumber = PASSWORD_PROTECT_USER_COUNT;
-                maxNumber = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
+                int maxNumber = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
                 if (index >= maxNumber)
                 {
                     return false;
@@ -823,8 +822,7 @@ namespace zalvoRio
                 int seatZone = (hiddenData[TRUST_CIRCLE_4K_SEAT_ZONE_START_ADDR] & 0xFF);
 
                 byte[] emptyBuf = new byte[PASSWORD_PROTECT_KEY_LEN];
-                int count = PASSWORD_PROTECT_USER_COUNT;
-                count = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
+                int count = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
 
                 for (int i = 0; i < count; ++i)
                 {
@@ -907,15 +905,15 @@ namespace zalvoRio
             int count = 0;
             for (int i = (userID.Length - 1); i >= 0 && count < requiredLen; ++count, i--)
             {
-                char meow = userID[i];
+                char c = userID[i];
                 if ((count + 1) > requiredLen)
                 {
                     break;
                 }
-                appendedString.Append(meow);
+                appendedString.Append(c);
             }
 
-            string modifiedID = new string(appendedString.ToString().ToCharArray().ToArray());
+            string modifiedID = appendedString.ToString();
             returnAppleID = Encoding.UTF8.GetBytes(modifiedID);
             return true;
         }
@@ -931,7 +929,7 @@ namespace zalvoRio
 
             int username_len = PASSWORD_PROTECT_KEY_NAME_LEN;
             bool isTrustCircleObsolete = IsTrustCircleObsolete();
-            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : 3) ;
+            int appleid_len = 32 - (isTrustCircleObsolete ? 0 : TRUST_CIRCLE_INVALID_FLAG_LEN) ;
 
             byte[] callbackUserName = new byte[PASSWORD_PROTECT_KEY_NAME_LEN + 1];
             for (int i = 0; i < username_len; ++i)
@@ -1058,8 +1056,8 @@ namespace zalvoRio
                 }
 
                 // CID check
-                byte[] tmp = new byte[16];
-                Array.Clear(tmp, 0, 16);
+                byte[] tmp = new byte[TRUST_CIRCLE_4K_CID_UUID_LEN];
+                Array.Clear(tmp, 0, TRUST_CIRCLE_4K_CID_UUID_LEN);
                 if (!CompareBuffers(tmp, 0, hiddenData, TRUST_CIRCLE_4K_CID_UUID_ADDR, TRUST_CIRCLE_4K_CID_UUID_LEN))
                 {
                     DeviceHelper.writeTextLog("Bundled with CID/UUID");
@@ -1135,8 +1133,7 @@ namespace zalvoRio
                 }
             }
 
-            int maxNumber = PASSWORD_PROTECT_USER_COUNT;
-            maxNumber = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
+            int maxNumber = (hiddenData[TRUST_CIRCLE_4K_SEAT_NUMBER_ADDR] & 0xFF);
             if (idx >= maxNumber)
             {
                 Console.WriteLine(string.Format("[{0}] - idx ({1}) out of bounds ({2})", "RemovePin", idx, maxNumber));
