@@ -385,12 +385,12 @@ namespace zalvoRio
 
             int front_len = appleid_len / 3 - 2;
             int back_len = appleid_len - front_len - front_len;
-            byte[] perfixAppleid = new byte[front_len];
-            byte[] suffixAppleid = new byte[front_len];
-            byte[] midAppleid = new byte[back_len];
+            byte[] firstAppleid = new byte[front_len];
+            byte[] secondAppleid = new byte[front_len];
+            byte[] thirdAppleid = new byte[back_len];
 
             int copy_length = front_len;
-            Array.Copy(shuffleKey, suffixAppleid, copy_length);
+            Array.Copy(shuffleKey, secondAppleid, copy_length);
             offset = copy_length;
 
             copy_length = username_len;
@@ -398,11 +398,11 @@ namespace zalvoRio
             offset += copy_length;
 
             copy_length = back_len;
-            Array.Copy(shuffleKey, offset, midAppleid, 0, copy_length);
+            Array.Copy(shuffleKey, offset, thirdAppleid, 0, copy_length);
             offset += copy_length;
 
             copy_length = front_len;
-            Array.Copy(shuffleKey, offset, perfixAppleid, 0, copy_length);
+            Array.Copy(shuffleKey, offset, firstAppleid, 0, copy_length);
 
             if (!isTrustCircleObsolete)
             {
@@ -416,10 +416,10 @@ namespace zalvoRio
                 }
             }
 
-            appleID = new byte[perfixAppleid.Length + suffixAppleid.Length + midAppleid.Length];
-            Array.Copy(perfixAppleid, 0, appleID, 0, perfixAppleid.Length);
-            Array.Copy(suffixAppleid, 0, appleID, perfixAppleid.Length, suffixAppleid.Length);
-            Array.Copy(midAppleid, 0, appleID, perfixAppleid.Length + suffixAppleid.Length, midAppleid.Length);
+            appleID = new byte[firstAppleid.Length + secondAppleid.Length + thirdAppleid.Length];
+            Array.Copy(firstAppleid, 0, appleID, 0, firstAppleid.Length);
+            Array.Copy(secondAppleid, 0, appleID, firstAppleid.Length, secondAppleid.Length);
+            Array.Copy(thirdAppleid, 0, appleID, firstAppleid.Length + secondAppleid.Length, thirdAppleid.Length);
 
             for (int i = 0; i < username_len; ++i)
             {
@@ -931,10 +931,10 @@ namespace zalvoRio
             bool isTrustCircleObsolete = IsTrustCircleObsolete();
             int appleid_len = 32 - (isTrustCircleObsolete ? 0 : TRUST_CIRCLE_INVALID_FLAG_LEN) ;
 
-            byte[] callbackUserName = new byte[PASSWORD_PROTECT_KEY_NAME_LEN + 1];
+            byte[] shiftedUserName = new byte[PASSWORD_PROTECT_KEY_NAME_LEN + 1];
             for (int i = 0; i < username_len; ++i)
             {
-                callbackUserName[i] = (byte)(name[i] + 3);
+                shiftedUserName[i] = (byte)(name[i] + 3);
             }
 
             int offset = 0;
@@ -942,17 +942,17 @@ namespace zalvoRio
             byte[] firstAppleid = new byte[front_len];
             Array.Copy(appleID, firstAppleid, front_len);
             offset += front_len;
-            byte[] thirdAppleid = new byte[front_len];
-            Array.Copy(appleID, offset, thirdAppleid, 0, front_len);
+            byte[] secondAppleid = new byte[front_len];
+            Array.Copy(appleID, offset, secondAppleid, 0, front_len);
             offset += front_len;
             int back_len = appleid_len - offset;
-            byte[] secondAppleid = new byte[back_len];
-            Array.Copy(appleID, offset, secondAppleid, 0, back_len);
+            byte[] thirdAppleid = new byte[back_len];
+            Array.Copy(appleID, offset, thirdAppleid, 0, back_len);
 
             returnShuffledKey = new byte[PASSWORD_PROTECT_KEY_LEN];
-            Array.Copy(thirdAppleid, 0, returnShuffledKey, 0, front_len);
-            Array.Copy(callbackUserName, 0, returnShuffledKey, front_len, PASSWORD_PROTECT_KEY_NAME_LEN);
-            Array.Copy(secondAppleid, 0, returnShuffledKey, front_len + PASSWORD_PROTECT_KEY_NAME_LEN, back_len);
+            Array.Copy(secondAppleid, 0, returnShuffledKey, 0, front_len);
+            Array.Copy(shiftedUserName, 0, returnShuffledKey, front_len, PASSWORD_PROTECT_KEY_NAME_LEN);
+            Array.Copy(thirdAppleid, 0, returnShuffledKey, front_len + PASSWORD_PROTECT_KEY_NAME_LEN, back_len);
             Array.Copy(firstAppleid, 0, returnShuffledKey, front_len + PASSWORD_PROTECT_KEY_NAME_LEN + back_len, front_len);
 
             returnShuffledKey[front_len + PASSWORD_PROTECT_KEY_NAME_LEN + back_len + front_len] = 0x1A;
